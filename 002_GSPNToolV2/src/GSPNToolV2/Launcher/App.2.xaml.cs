@@ -9,12 +9,7 @@ using System.Windows.Shapes;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using GSPNToolV2.Core;
-using JalnoDor.Core.AgentRuntime;
-using JalnoDor.Core.Api;
 using JalnoDor.Core.Auth;
-using JalnoDor.Core.Crypto;
-using JalnoDor.Core.Hardware;
-using JalnoDor.Core.Tools;
 using Path = System.IO.Path;
 
 namespace GSPNToolV2.Launcher;

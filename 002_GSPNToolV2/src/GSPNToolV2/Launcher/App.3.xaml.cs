@@ -5,63 +5,41 @@ using System.Windows;
 namespace GSPNToolV2.Launcher;
 
 /// <summary>
-/// Application entry. Shows <see cref="MainWindow"/> for a normal start; an elevated
-/// module-host start runs the module pipeline instead.
+/// Elevated module-host start: runs the module pipeline instead of the launcher window.
 /// </summary>
 public partial class App : Application
 {
-    protected override void OnStartup(StartupEventArgs e)
+    /// <summary>
+    /// Returns false unless the arguments mark the module host; otherwise starts the module, or
+    /// shuts down with exit code 1 when the settings are unusable, and returns true.
+    /// </summary>
+    private bool TryStartModuleHost(StartupEventArgs e)
     {
-        base.OnStartup(e);
-
-        var updatedVersion = GetArgumentValue(e.Args, "--updated-version=");
-        if (!string.IsNullOrWhiteSpace(updatedVersion))
+        if (!IsElevatedSession(e.Args))
         {
-            var updatedWindow = new MainWindow(updatedVersion);
-            Current.MainWindow = updatedWindow;
-            updatedWindow.Show();
-            return;
-        }
-        if (IsElevatedSession(e.Args))
-        {
-            MainWindow.KillStaleModules();
-            var settings = LauncherStartSettings.Parse(e.Args);
-            if (settings is null)
-            {
-                Shutdown(1);
-                return;
-            }
-
-            Process? module = null;
-            try
-            {
-                module = ModulePipelineService.StartElevated(settings);
-                module.EnableRaisingEvents = true;
-                module.Exited += (_, _) => Dispatcher.Invoke(Shutdown);
-                return;
-            }
-            finally
-            {
-                LauncherExecutablePermissions.Disable(Environment.ProcessPath);
-            }
+            return false;
         }
 
-        var window = new MainWindow();
-        Current.MainWindow = window;
-        window.Show();
-    }
-
-    private static string? GetArgumentValue(string[] args, string prefix)
-    {
-        foreach (var arg in args)
+        Launcher.MainWindow.KillStaleModules();
+        var settings = LauncherStartSettings.Parse(e.Args);
+        if (settings is null)
         {
-            if (arg.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            {
-                var value = arg[prefix.Length..].Trim();
-                return value.Length == 0 ? null : value;
-            }
+            Shutdown(1);
+            return true;
         }
-        return null;
+
+        Process? module = null;
+        try
+        {
+            module = ModulePipelineService.StartElevated(settings);
+            module.EnableRaisingEvents = true;
+            module.Exited += (_, _) => Dispatcher.Invoke(Shutdown);
+            return true;
+        }
+        finally
+        {
+            LauncherExecutablePermissions.Disable(Environment.ProcessPath);
+        }
     }
 
     /// <summary>True only for the UAC-relaunched module host (explicit flags), never the logged-in launcher.</summary>

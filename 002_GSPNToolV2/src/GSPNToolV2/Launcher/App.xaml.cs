@@ -40,12 +40,17 @@ namespace GSPNToolV2.Launcher
                 }
 
                 LauncherSelfUpdater.QueueCleanup(commandLine);
+                if (TryStartModuleHost(e))
+                {
+                    return;
+                }
+
                 ModuleSessionCleaner.CleanupStaleSessions();
                 splash = new SplashWindow();
                 splash.Show();
 
                 // Awaited, so the splash stays responsive while startup work runs.
-                var startupResult = await LauncherStartupService.RunAsync(splash);
+                var startupResult = await LauncherStartupService.RunAsync(splash, CancellationToken.None);
                 if (startupResult.UpdatedAndRestarting)
                 {
                     splash.Close();

@@ -330,7 +330,7 @@ internal static class LauncherSelfUpdater
         IProgress<int> progress,
         CancellationToken cancellationToken)
     {
-        string url = LauncherApiClient.ResolvePublicUrl(config.DownloadUrl);
+        Uri url = LauncherApiClient.ResolvePublicUrl(config.DownloadUrl);
         HttpWebRequest request = WebRequest.CreateHttp(url);
         request.Method = "GET";
         request.Timeout = 600_000;

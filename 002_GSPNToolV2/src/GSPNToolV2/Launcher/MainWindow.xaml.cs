@@ -249,7 +249,7 @@ public partial class MainWindow : Window
             {
                 using var exeStream = new MemoryStream(moduleBytes, writable: false);
                 var hash = Convert.ToHexString(SHA256.HashData(moduleBytes));
-                module = ModuleSessionCleaner.PrepareExecutable(exeStream, moduleBytes.Length, hash, cancellationToken: cancellationToken);
+                module = ModuleSessionCleaner.PrepareExecutable(exeStream, moduleBytes.Length, hash, progress: null, cancellationToken: cancellationToken);
             }
             else
             {

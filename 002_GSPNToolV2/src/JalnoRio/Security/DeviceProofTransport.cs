@@ -163,7 +163,7 @@ namespace JalnoRio.Security
             // taken from the first 8 bytes of a SHA-256 over the canonical origin, so different
             // local ports produce distinct key bindings.
             if (string.Equals(origin.Scheme, Uri.UriSchemeHttps, StringComparison.Ordinal)
-                && string.Equals(origin.IdnHost, "tools-portal.example", StringComparison.Ordinal)
+                && string.Equals(origin.IdnHost, "tool-server.example", StringComparison.Ordinal)
                 && origin.Port == 443)
                 return DeviceProofProtocol.NormalizeAudience(tool + ".production");
             if (!origin.IsLoopback)

@@ -9,21 +9,21 @@ public static class ManifestFloorStore
     {
         ArgumentNullException.ThrowIfNull(manifest);
         AppDataPaths.EnsureRoot();
-        // Writes only the listed fields, so a field added to the manifest is not persisted until
-        // added here.
+        // Writes only the listed fields, under the names FeatureLicenseManifest.TryParse reads, so
+        // a field added to the manifest is not persisted until added here.
         var payload = JsonSerializer.Serialize(new
         {
             version = manifest.Version,
-            toolSlug = manifest.ToolSlug,
-            userId = manifest.UserId,
-            machineId = manifest.MachineId,
+            tool_slug = manifest.ToolSlug,
+            user_id = manifest.UserId,
+            machine_id = manifest.MachineId,
             email = manifest.Email,
-            expiresAt = manifest.ExpiresAt,
-            issuedAt = manifest.IssuedAt,
-            leafPins = manifest.LeafPins,
-            intermediatePins = manifest.IntermediatePins,
-            signatureAlgorithm = manifest.SignatureAlgorithm,
-            signature = manifest.Signature,
+            expires_at = manifest.ExpiresAt,
+            issued_at = manifest.IssuedAt,
+            leaf_pins = manifest.LeafPins,
+            intermediate_pins = manifest.IntermediatePins,
+            manifest_signature_alg = manifest.SignatureAlgorithm,
+            manifest_signature = manifest.Signature,
         }, new JsonSerializerOptions { WriteIndented = true });
 
         // Writing to a sibling temp file then moving it over means readers see either the old or

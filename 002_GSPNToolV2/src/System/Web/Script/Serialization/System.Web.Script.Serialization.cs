@@ -36,7 +36,7 @@ internal sealed class JavaScriptSerializer
         JsonValueKind.Object => element.EnumerateObject().ToDictionary(static property => property.Name, static property => ConvertValue(property.Value), StringComparer.Ordinal),
         JsonValueKind.Array => element.EnumerateArray().Select(ConvertValue).ToArray(),
         JsonValueKind.String => element.GetString(),
-        JsonValueKind.Number => element.TryGetInt64(out var whole) ? whole : element.GetDouble(),
+        JsonValueKind.Number => element.TryGetInt64(out var whole) ? (object)whole : element.GetDouble(),
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         _ => null
