@@ -31,6 +31,7 @@ public class DeviceProofTests
         Assert.NotEqual(local, DeviceProofTransport.DeriveAudience("http://127.0.0.1:5081", "telnevan"));
         Assert.Equal("device-proof-origin-not-allowed",
             Assert.Throws<DeviceProofException>(() => DeviceProofTransport.DeriveAudience("https://tools-portal.example", "telnevan")).Message);
+        Assert.Equal("ab", DeviceProofProtocol.NormalizeAudience("ab"));
     }
 
     [Theory]

@@ -342,7 +342,18 @@ internal static class LauncherSelfUpdater
         request.UserAgent = "JalnoDor.Launcher/3.2.2";
         request.ServerCertificateValidationCallback = TlsPinning.ValidateServerCertificate;
 
-        WebResponse webResponse = await request.GetResponseAsync().WaitAsync(cancellationToken);
+        WebResponse webResponse;
+        try
+        {
+            webResponse = await request.GetResponseAsync().WaitAsync(cancellationToken);
+        }
+        catch (WebException exception)
+        {
+            // An error status arrives here with its response, which holds the connection until it
+            // is disposed.
+            exception.Response?.Dispose();
+            throw;
+        }
         using HttpWebResponse response = (HttpWebResponse)webResponse;
         if (response.StatusCode != HttpStatusCode.OK)
         {

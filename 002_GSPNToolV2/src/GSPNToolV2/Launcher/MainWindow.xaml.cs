@@ -81,30 +81,41 @@ public partial class MainWindow : Window
         if (operationInProgress) { return; }
         if (AutoLoginBox.IsChecked != true) { return; }
 
-        // Tier 1: session saved from the last login.
-        var silent = await apiClient.TrySilentLoginFromUserDatAsync(lifetimeCancellation.Token);
-        if (silent.Success)
+        // The Login button stays off while the automatic requests are pending, so one login runs.
+        operationInProgress = true;
+        SetControlsEnabled(false);
+        try
         {
-            await CompleteLoginAsync(silent, silent.Email);
-            return;
-        }
+            // Tier 1: session saved from the last login.
+            var silent = await apiClient.TrySilentLoginFromUserDatAsync(lifetimeCancellation.Token);
+            if (silent.Success)
+            {
+                await CompleteLoginAsync(silent, silent.Email);
+                return;
+            }
 
-        // Tier 2: saved email + password stored via RememberBox.
-        if (RememberBox.IsChecked == true &&
-            EmailBox.Text.Trim().Length > 0 &&
-            GetPassword().Length > 0)
+            // Tier 2: saved email + password stored via RememberBox.
+            if (RememberBox.IsChecked == true &&
+                EmailBox.Text.Trim().Length > 0 &&
+                GetPassword().Length > 0)
+            {
+                var email = EmailBox.Text.Trim();
+                var password = GetPassword();
+                var result = await apiClient.LoginAndAuthorizeAsync(email, password, lifetimeCancellation.Token);
+                if (result.Success)
+                {
+                    await CompleteLoginAsync(result, email);
+                }
+                else
+                {
+                    SetStatus(result.Message, isError: true);
+                }
+            }
+        }
+        finally
         {
-            var email = EmailBox.Text.Trim();
-            var password = GetPassword();
-            var result = await apiClient.LoginAndAuthorizeAsync(email, password, lifetimeCancellation.Token);
-            if (result.Success)
-            {
-                await CompleteLoginAsync(result, email);
-            }
-            else
-            {
-                SetStatus(result.Message, isError: true);
-            }
+            operationInProgress = false;
+            SetControlsEnabled(true);
         }
     }
 
@@ -272,7 +283,9 @@ public partial class MainWindow : Window
             }
             else
             {
-                Application.Current.Shutdown();
+                // With no host the module runs in its own window. Closing the launcher would kill
+                // it, so the launcher only hides and closes when the module exits.
+                Hide();
             }
         }
         finally
@@ -665,9 +678,14 @@ internal sealed class ModuleHostControl : System.Windows.Interop.HwndHost
         {
             return result;
         }
+        // EnumChildWindows walks every descendant; only the host's direct children are the
+        // module's windows, so their own inner controls are left where the module put them.
         NativeMethods.EnumChildProc callback = (hWnd, _) =>
         {
-            result.Add(hWnd);
+            if (NativeMethods.GetAncestor(hWnd, NativeMethods.GA_PARENT) == hostHandle)
+            {
+                result.Add(hWnd);
+            }
             return true;
         };
         NativeMethods.EnumChildWindows(hostHandle, callback);
@@ -684,6 +702,7 @@ internal static class NativeMethods
     internal const int WS_CLIPSIBLINGS = 0x04000000;
     internal const uint SWP_NOZORDER = 0x0004;
     internal const uint SWP_NOACTIVATE = 0x0010;
+    internal const uint GA_PARENT = 1;
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct RECT
@@ -717,6 +736,9 @@ internal static class NativeMethods
 
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern bool DestroyWindow(IntPtr hWnd);
+
+    [DllImport("user32.dll")]
+    internal static extern IntPtr GetAncestor(IntPtr hWnd, uint gaFlags);
 
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     internal static extern IntPtr CreateWindowEx(

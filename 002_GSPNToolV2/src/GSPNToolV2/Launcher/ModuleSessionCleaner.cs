@@ -256,8 +256,9 @@ internal static class ModuleSessionCleaner
             try
             {
                 // Taking the lock exclusively proves that no live session holds it. An IOException
-                // means the folder is in use and must be kept.
-                using var _ = new FileStream(lease, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, bufferSize: 1, FileOptions.WriteThrough);
+                // means the folder is in use, or has no lock yet because it is still being
+                // prepared, and must be kept.
+                using var _ = new FileStream(lease, FileMode.Open, FileAccess.ReadWrite, FileShare.None, bufferSize: 1, FileOptions.WriteThrough);
             }
             catch (IOException)
             {

@@ -89,7 +89,7 @@ internal static class DeviceProofProtocol
     public static string NormalizeAudience(string? value)
     {
         if (string.IsNullOrEmpty(value) || value.Length > 128) throw Invalid("audience");
-        if (value.Length == 2 || value.Contains("..")) throw Invalid("audience");
+        if (value.Contains("..")) throw Invalid("audience");
         for (var index = 0; index < value.Length; index++)
         {
             var ch = value[index];

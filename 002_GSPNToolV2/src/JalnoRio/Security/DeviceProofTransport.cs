@@ -563,6 +563,13 @@ namespace JalnoRio.Security
                 }
             }
             catch (DeviceProofException) { throw; }
+            catch (WebException ex)
+            {
+                // An error status arrives as a WebException whose response holds the connection
+                // until it is disposed.
+                ex.Response?.Dispose();
+                throw new DeviceProofException("device-proof-bootstrap-request-failed", ex);
+            }
             catch (Exception ex) { throw new DeviceProofException("device-proof-bootstrap-request-failed", ex); }
         }
 
