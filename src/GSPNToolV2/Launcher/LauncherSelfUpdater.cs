@@ -339,7 +339,7 @@ internal static class LauncherSelfUpdater
         // from another host.
         request.AllowAutoRedirect = false;
         request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-        request.UserAgent = "JalnoDor.Launcher/3.2.2";
+        request.UserAgent = LauncherApiClient.ClientUserAgent;
         request.ServerCertificateValidationCallback = TlsPinning.ValidateServerCertificate;
 
         WebResponse webResponse;

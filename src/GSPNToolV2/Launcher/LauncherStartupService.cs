@@ -18,7 +18,7 @@ internal static class LauncherStartupService
             // The first argument is this build's own version, compared against the server's
             // version and hash.
             if (LauncherVersionComparer.NeedsLauncherRefresh(
-                    "2026.09.08-420",
+                    LauncherApiClient.LauncherVersion,
                     config.Version,
                     localSha,
                     config.Sha256))

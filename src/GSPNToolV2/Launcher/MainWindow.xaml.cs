@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         apiClient = new LauncherApiClient(identity);
-        LauncherVersionText.Text = "v3.2.2 · build 2026.09.08-420";
+        LauncherVersionText.Text = $"v{LauncherApiClient.DisplayVersion} · build {LauncherApiClient.LauncherVersion}";
         HwIdBox.Text = FormatHwId(identity.MachineId);
         ToolHostContainer.SizeChanged += (_, _) => moduleHost?.ResizeChildWindows();
         LoadRememberedLogin();
@@ -411,14 +411,14 @@ public partial class MainWindow : Window
             Arguments = HostArgument(hostHwnd),
             UseShellExecute = false
         };
-        startInfo.Environment["TELNEVAN_SESSION_TOKEN"] = token;
-        startInfo.Environment["TELNEVAN_MACHINE_ID"] = machineId;
-        startInfo.Environment["TELNEVAN_LAUNCHER_SESSION"] = "1";
-        startInfo.Environment["GSPN_LAUNCHER_SESSION"] = "1";
-        if (loginEmail.Length > 0) { startInfo.Environment["TELNEVAN_LOGIN_EMAIL"] = loginEmail; }
+        startInfo.Environment[LauncherSessionEnvironment.SessionTokenEnvironmentVariable] = token;
+        startInfo.Environment[LauncherSessionEnvironment.MachineIdEnvironmentVariable] = machineId;
+        startInfo.Environment[LauncherSessionEnvironment.LauncherSessionMarkerVariable] = LauncherSessionEnvironment.LauncherSessionMarkerValue;
+        startInfo.Environment[LauncherSessionEnvironment.LegacyLauncherSessionMarkerVariable] = LauncherSessionEnvironment.LauncherSessionMarkerValue;
+        if (loginEmail.Length > 0) { startInfo.Environment[LauncherSessionEnvironment.LoginEmailEnvironmentVariable] = loginEmail; }
         if (!string.IsNullOrWhiteSpace(commandSecret))
         {
-            startInfo.Environment["TELNEVAN_APP_SECRET"] = commandSecret.Trim();
+            startInfo.Environment[LauncherSessionEnvironment.CommandSecretEnvironmentVariable] = commandSecret.Trim();
         }
 
         // Only an explicit elevation requirement triggers runas.
@@ -643,7 +643,7 @@ internal sealed class ModuleHostControl : System.Windows.Interop.HwndHost
                 0,
                 width,
                 height,
-                0x0004 | 0x0010);
+                NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
         }
     }
 
@@ -653,7 +653,7 @@ internal sealed class ModuleHostControl : System.Windows.Interop.HwndHost
             0,
             "static",
             string.Empty,
-            0x40000000 | 0x10000000 | 0x02000000 | 0x04000000,
+            NativeMethods.WS_CHILD | NativeMethods.WS_VISIBLE | NativeMethods.WS_CLIPCHILDREN | NativeMethods.WS_CLIPSIBLINGS,
             0,
             0,
             120,

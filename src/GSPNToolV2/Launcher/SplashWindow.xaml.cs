@@ -7,8 +7,8 @@ namespace GSPNToolV2.Launcher
         public SplashWindow()
         {
             InitializeComponent();
-            VersionText.Text = "Version 3.2.2";
-            BuildText.Text = "Build 2026.09.08-420";
+            VersionText.Text = "Version " + LauncherApiClient.DisplayVersion;
+            BuildText.Text = "Build " + LauncherApiClient.LauncherVersion;
         }
 
         internal void SetStatus(string message)

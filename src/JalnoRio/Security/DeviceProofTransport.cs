@@ -43,7 +43,7 @@ namespace JalnoRio.Security
         {
             if (request == null || request.RequestUri == null)
                 throw new DeviceProofException("device-proof-request-invalid");
-            if (rawBody == null || rawBody.Length > 8388608)
+            if (rawBody == null || rawBody.Length > DeviceProofProtocol.MaxRequestBodyBytes)
                 throw new DeviceProofException("device-proof-body-invalid");
 
             string token = sessionToken ?? "";
@@ -99,7 +99,7 @@ namespace JalnoRio.Security
                     active = EnsureActiveKey(configuredOrigin, token, claimsModel, normalizedSession, audience, normalizedMachine, normalizedTool, timeoutMs);
                 // Rotation starts about a million steps before the counter reaches long.MaxValue.
                 // Each signed proof advances the counter, so it must never wrap or saturate.
-                if (active.Counter >= 9223372036853774783L)
+                if (active.Counter >= DeviceProofProtocol.CounterRotationThreshold - RotationHeadroom)
                     active = RotateKey(configuredOrigin, token, claimsModel, normalizedSession, active, timeoutMs);
 
                 DeviceChallenge challenge;
@@ -113,7 +113,7 @@ namespace JalnoRio.Security
                     if (!existingActive)
                         throw;
                     active = EnsureActiveKey(configuredOrigin, token, claimsModel, normalizedSession, audience, normalizedMachine, normalizedTool, timeoutMs);
-                    if (active.Counter >= 9223372036853774783L)
+                    if (active.Counter >= DeviceProofProtocol.CounterRotationThreshold - RotationHeadroom)
                         active = RotateKey(configuredOrigin, token, claimsModel, normalizedSession, active, timeoutMs);
                     challenge = RequestChallenge(configuredOrigin, token, active, claimsModel.UserId, normalizedSession, timeoutMs);
                 }
