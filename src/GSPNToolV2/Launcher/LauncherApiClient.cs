@@ -341,8 +341,7 @@ internal sealed class LauncherApiClient
             throw new InvalidOperationException("Phiên đăng nhập không hợp lệ.");
         }
 
-        LauncherManifest manifest = await LoadManifestAsync(token, cancellationToken);
-        using LauncherManifest _ = manifest;
+        using LauncherManifest manifest = await LoadManifestAsync(token, cancellationToken);
         byte[] encrypted = await DownloadPayloadAsync(manifest, token, progress, cancellationToken);
         try
         {

@@ -488,7 +488,7 @@ internal static class LauncherSelfUpdater
     {
         // Checks only the DOS "MZ" signature and the "PE\0\0" signature at the offset stored at
         // byte 60; the rest of the image is not validated.
-        if (image.Length < 64 || image[0] != (byte)'M' || image[1] != (byte)'Z')
+        if (image.Length < 64 || image[0] != 'M' || image[1] != 'Z')
         {
             return false;
         }
@@ -502,8 +502,8 @@ internal static class LauncherSelfUpdater
             return false;
         }
 
-        return image[peOffset] == (byte)'P'
-               && image[peOffset + 1] == (byte)'E'
+        return image[peOffset] == 'P'
+               && image[peOffset + 1] == 'E'
                && image[peOffset + 2] == 0
                && image[peOffset + 3] == 0;
     }

@@ -31,8 +31,7 @@ internal static class LauncherSessionPersistence
             ManifestFloorStore.WriteVerified(login.FeatureManifest);
         }
 
-        SecureSessionStore secureStore = new();
-        secureStore.Save(login.Token);
+        new SecureSessionStore().Save(login.Token);
 
         Log.Info("Đăng nhập thành công — user.dat đã lưu.");
     }

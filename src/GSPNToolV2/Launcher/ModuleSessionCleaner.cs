@@ -98,10 +98,10 @@ internal static class ModuleSessionCleaner
             if (total != expectedLength)
                 throw new InvalidDataException("Module cục bộ chưa đầy đủ.");
             var actualHash = Convert.ToHexString(hash.GetHashAndReset());
-            var actual = global::System.Text.Encoding.ASCII.GetBytes(actualHash);
+            var actual = Encoding.ASCII.GetBytes(actualHash);
             // Convert.ToHexString produces uppercase, so the expected value is uppercased to
             // match. Both byte arrays are 64 bytes long because of the earlier format check.
-            var expected = global::System.Text.Encoding.ASCII.GetBytes(expectedSha256.ToUpperInvariant());
+            var expected = Encoding.ASCII.GetBytes(expectedSha256.ToUpperInvariant());
             try
             {
                 if (!CryptographicOperations.FixedTimeEquals(actual, expected))

@@ -17,8 +17,7 @@ namespace JalnoRio.Security
         private Mutex? sequenceMutex;
         private bool ownsMutex;
 
-        internal DeviceProofRequestLease(Mutex mutex
-            , bool owns)
+        internal DeviceProofRequestLease(Mutex mutex, bool owns)
         {
             this.sequenceMutex = mutex;
             this.ownsMutex = owns;

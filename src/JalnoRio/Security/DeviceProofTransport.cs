@@ -524,8 +524,7 @@ namespace JalnoRio.Security
             request.Headers["X-ST-Tool-Slug"] = toolSlug;
             // Bootstrap requests use the certificate validator in the TlsPinning class, not the
             // default validation.
-            request.ServerCertificateValidationCallback =
-                (System.Net.Security.RemoteCertificateValidationCallback)GSPNToolV2.Launcher.TlsPinning.ValidateServerCertificate;
+            request.ServerCertificateValidationCallback = GSPNToolV2.Launcher.TlsPinning.ValidateServerCertificate;
             return request;
         }
 

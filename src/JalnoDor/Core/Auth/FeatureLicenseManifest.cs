@@ -101,7 +101,7 @@ public sealed class FeatureLicenseManifest
             : fallback;
     }
 
-    static internal string NormalizePin(string raw)
+    internal static string NormalizePin(string raw)
     {
         return (raw ?? string.Empty).Trim().ToLowerInvariant();
     }
