@@ -118,14 +118,14 @@ internal static class ModulePayloadCrypto
     /// </summary>
     private static byte[] StripServerWatermark(byte[] watermarked)
     {
-        int macStart = watermarked.Length - WatermarkMagic.Length;
-        if (macStart <= 0
-            || !watermarked.AsSpan(macStart, WatermarkMagic.Length).SequenceEqual(WatermarkMagic))
+        int trailingMarkerStart = watermarked.Length - WatermarkMagic.Length;
+        if (trailingMarkerStart <= 0
+            || !watermarked.AsSpan(trailingMarkerStart, WatermarkMagic.Length).SequenceEqual(WatermarkMagic))
         {
             throw new InvalidOperationException("Module thiếu dấu phiên máy chủ.");
         }
 
-        int searchEnd = macStart - 1;
+        int searchEnd = trailingMarkerStart - 1;
         // Searches backwards, so a "CLWM1" sequence inside the token or the trailing bytes is
         // skipped when its length field does not fit. A marker at index 0 is never accepted, so
         // the module is never empty.
@@ -138,7 +138,7 @@ internal static class ModulePayloadCrypto
             }
 
             int lengthStart = markerIndex + WatermarkMagic.Length;
-            if (lengthStart + 8 <= macStart
+            if (lengthStart + 8 <= trailingMarkerStart
                 && int.TryParse(
                        Encoding.ASCII.GetString(watermarked, lengthStart, 8),
                        NumberStyles.AllowHexSpecifier,
@@ -149,7 +149,7 @@ internal static class ModulePayloadCrypto
                 // Example: a marker at 1000 with length 00000010 (16) expects the trailing marker
                 // at 1000 + 5 + 8 + 16 + 32 = 1061.
                 long expected = lengthStart + 8L + tokenLength + 32L;
-                if (expected == macStart)
+                if (expected == trailingMarkerStart)
                 {
                     return watermarked.AsSpan(0, markerIndex).ToArray();
                 }

@@ -15,7 +15,7 @@ internal static class ModuleSessionCleaner
 {
     private static string DefaultSessionRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalnoDor", "ModuleSessions");
     private static readonly string[] ModuleExecutableNames = new[] { "JalnoDorVer2.exe", "JalnoDor.exe" };
-    private const string CellClientExecutableName = "JalnoDor.exe";
+    private const string PreparedExecutableName = "JalnoDor.exe";
     private const int MaximumEntries = 3000;
     private const long MaximumExtractedBytes = 1024L * 1024 * 1024;
     private const string ActiveLeaseFileName = ".launcher-session.lock";
@@ -63,7 +63,7 @@ internal static class ModuleSessionCleaner
                 FileShare.None,
                 bufferSize: 1,
                 FileOptions.WriteThrough);
-            var executable = Path.Combine(directory, CellClientExecutableName);
+            var executable = Path.Combine(directory, PreparedExecutableName);
             using var output = new FileStream(
                 executable, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                 bufferSize: 131072, FileOptions.WriteThrough);

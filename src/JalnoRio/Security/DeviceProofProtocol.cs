@@ -77,11 +77,11 @@ internal static class DeviceProofProtocol
         for (var index = 0; index < value.Length; index++)
         {
             var ch = value[index];
-            var first = ch >= 'a' && ch <= 'z';
+            var letter = ch >= 'a' && ch <= 'z';
             // The first character must be a lowercase letter or digit; '-' and '_' are allowed
             // only after it.
-            var later = first || ch is >= '0' and <= '9' || ((ch == '-' || ch == '_') && index > 0);
-            if (!later) throw Invalid("tool_slug");
+            var allowed = letter || ch is >= '0' and <= '9' || ((ch == '-' || ch == '_') && index > 0);
+            if (!allowed) throw Invalid("tool_slug");
         }
         return value;
     }
@@ -93,8 +93,8 @@ internal static class DeviceProofProtocol
         for (var index = 0; index < value.Length; index++)
         {
             var ch = value[index];
-            var later = (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch is '.' or '-';
-            if (!later) throw Invalid("audience");
+            var allowed = (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch is '.' or '-';
+            if (!allowed) throw Invalid("audience");
             // Audience must begin and end with a letter or digit; '..' is refused above.
             if ((index == 0 || index == value.Length - 1) && !((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9')))
             {
@@ -628,8 +628,8 @@ internal static class DeviceProofProtocol
         if (string.IsNullOrEmpty(value) || value.Length > 4096 || value.Contains("=")) throw Invalid(field);
         foreach (var ch in value)
         {
-            var later = (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch is '-' or '_';
-            if (!later) throw Invalid(field);
+            var allowed = (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch is '-' or '_';
+            if (!allowed) throw Invalid(field);
         }
         var padded = value.Replace('-', '+').Replace('_', '/');
         var remainder = padded.Length % 4;

@@ -80,15 +80,15 @@ namespace JalnoRio.Security
             if (IsProofExemptEndpoint(request.RequestUri))
                 return new DeviceProofRequestLease(null, false);
 
-            Mutex hold = null;
+            Mutex sequenceMutex = null;
             bool acquired = false;
             try
             {
-                hold = CreateSequenceMutex(audience, normalizedMachine, normalizedTool);
+                sequenceMutex = CreateSequenceMutex(audience, normalizedMachine, normalizedTool);
                 // The wait is clamped to 2 to 60 seconds whatever the caller passes. An abandoned
                 // mutex still grants ownership to this thread, so it counts as acquired rather
                 // than failing the request.
-                try { acquired = hold.WaitOne(Math.Max(2000, Math.Min(60000, timeoutMs))); }
+                try { acquired = sequenceMutex.WaitOne(Math.Max(2000, Math.Min(60000, timeoutMs))); }
                 catch (AbandonedMutexException) { acquired = true; }
                 if (!acquired)
                     throw new DeviceProofException("device-proof-transport-busy");
@@ -125,14 +125,14 @@ namespace JalnoRio.Security
                 // On success the mutex stays held and passes to the lease. Proofs for one
                 // audience, machine and tool are then sent in counter order across processes,
                 // until the caller disposes the lease.
-                return new DeviceProofRequestLease(hold, true);
+                return new DeviceProofRequestLease(sequenceMutex, true);
             }
             catch
             {
-                if (hold != null)
+                if (sequenceMutex != null)
                 {
-                    try { if (acquired) hold.ReleaseMutex(); } catch { }
-                    hold.Dispose();
+                    try { if (acquired) sequenceMutex.ReleaseMutex(); } catch { }
+                    sequenceMutex.Dispose();
                 }
                 throw;
             }

@@ -57,18 +57,18 @@ internal static class SessionTokenVerifier
             // Depth limits keep nested JSON small. Deeper input throws and is caught below.
             using var headerDoc = JsonDocument.Parse(header, new JsonDocumentOptions { MaxDepth = 8 });
             using var payloadDoc = JsonDocument.Parse(payload, new JsonDocumentOptions { MaxDepth = 16 });
-            var h = headerDoc.RootElement;
-            var c = payloadDoc.RootElement;
-            if (h.ValueKind != JsonValueKind.Object || c.ValueKind != JsonValueKind.Object)
+            var headerRoot = headerDoc.RootElement;
+            var claimsRoot = payloadDoc.RootElement;
+            if (headerRoot.ValueKind != JsonValueKind.Object || claimsRoot.ValueKind != JsonValueKind.Object)
             {
                 return false;
             }
 
             // Each token type must carry its own typ, so a licence token cannot pass as a session
             // token.
-            if (!string.Equals(Text(h, "alg"), "ES256", StringComparison.Ordinal)
-                || !string.Equals(Text(h, "typ"), expectedType, StringComparison.Ordinal)
-                || !string.Equals(Text(h, "kid"), SecurityBuildInfo.SessionSigningKeyId, StringComparison.Ordinal)
+            if (!string.Equals(Text(headerRoot, "alg"), "ES256", StringComparison.Ordinal)
+                || !string.Equals(Text(headerRoot, "typ"), expectedType, StringComparison.Ordinal)
+                || !string.Equals(Text(headerRoot, "kid"), SecurityBuildInfo.SessionSigningKeyId, StringComparison.Ordinal)
                 || string.IsNullOrWhiteSpace(SecurityBuildInfo.SessionEccPublicBlobBase64))
             {
                 return false;
@@ -93,17 +93,17 @@ internal static class SessionTokenVerifier
                 return false;
             }
 
-            long issuedAt = Number(c, "iat");
-            long expiresAt = Number(c, "exp");
-            string sessionId = Text(c, "jti");
+            long issuedAt = Number(claimsRoot, "iat");
+            long expiresAt = Number(claimsRoot, "exp");
+            string sessionId = Text(claimsRoot, "jti");
             string expectedMachine = MachineIdHash(machineId);
             // Uppercased to match the output of Convert.ToHexString, so a lowercase hex claim
             // still compares equal.
-            string tokenMachine = Text(c, "mid_hash").ToUpperInvariant();
+            string tokenMachine = Text(claimsRoot, "mid_hash").ToUpperInvariant();
             // checked makes a sub above int.MaxValue throw, which ends in the catch and returns
             // false.
-            int userId = checked((int)Number(c, "sub"));
-            string tool = Text(c, "tool");
+            int userId = checked((int)Number(claimsRoot, "sub"));
+            string tool = Text(claimsRoot, "tool");
             // Missing or unparsable numbers read as 0 and fail here. There is no check against the
             // current clock, so iat and exp are only tested for order.
             if (issuedAt <= 0
@@ -119,7 +119,7 @@ internal static class SessionTokenVerifier
             }
 
             // aud is copied but never checked, and may be empty.
-            claims = new SessionTokenClaims { UserId = userId, Tool = tool, SessionId = sessionId, Audience = Text(c, "aud") };
+            claims = new SessionTokenClaims { UserId = userId, Tool = tool, SessionId = sessionId, Audience = Text(claimsRoot, "aud") };
             return true;
         }
         catch

@@ -55,8 +55,8 @@ public sealed class FeatureLicenseManifest
         var intermediate = ReadPinArray(root, "intermediate_pins");
         int userId;
         // "user_id" takes precedence over "sub"; if neither is an Int32, UserId is 0.
-        if (root.TryGetProperty("user_id", out var ue) && ue.TryGetInt32(out var userId1))
-            userId = userId1;
+        if (root.TryGetProperty("user_id", out var ue) && ue.TryGetInt32(out var parsedUserId))
+            userId = parsedUserId;
         else if (root.TryGetProperty("sub", out var se) && se.TryGetInt32(out var sid))
             userId = sid;
         else
